@@ -10,8 +10,6 @@ using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using Finkit.ManicTime.Shared.Time;
-using Finkit.ManicTime.Shared.Timelines;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
 

@@ -11,8 +11,6 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
-using Finkit.ManicTime.Shared.Time;
-using Finkit.ManicTime.Shared.Timelines;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
 

@@ -1,13 +1,10 @@
 using System.Reflection;
 using Finkit.ManicTime.Client.TimelineVisuals;
-using Finkit.ManicTime.Plugins.Privacy;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Common;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Client.Main.Views;
-using Finkit.ManicTime.Client.Privacy;
-using Finkit.ManicTime.Client.Settings;
 using Finkit.ManicTime.Client.Timelines.Sources;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;

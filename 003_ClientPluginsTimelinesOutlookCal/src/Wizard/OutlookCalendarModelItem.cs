@@ -1,10 +1,19 @@
 using System.ComponentModel;
-using ManicTime.Api;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 {
     public class OutlookCalendarModelItem : INotifyPropertyChanged
     {
+        /// <summary>The timeline property that holds the selected calendars.</summary>
+        public const string OutlookCalendarListPropertyName = "OutlookCalendars";
+
+        /// <summary>The timeline property that says whether categories decide the groups.</summary>
+        public const string UseCategoriesPropertyName = "UseCategories";
+
+        public const string ShowInTimelineItemsFilterSpecId = "ManicTime/OutlookCalendar/ShowInTimelineItems";
+
+        public const string ShowInTimelineItemsListFilterSpecId = "ManicTime/OutlookCalendar/ShowInTimelineItemsList";
+
         private bool isChecked;
 
         public bool IsChecked

@@ -1,0 +1,38 @@
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ClientPlugins.Tests;
+
+/// <summary>A host with the named parts loaded, in folders of its own that go with it.</summary>
+public sealed class TestHost : IDisposable
+{
+    public TestHost(params string[] parts)
+    {
+        Directory.CreateDirectory(Root);
+        Settings = new GlobalAppSettings(Path.Combine(Root, "data"), TimeSpan.Zero);
+        Host = new PluginHost.Host(Settings, Path.Combine(Root, "content"));
+        foreach (var part in parts)
+            Host.LoadPart(part);
+    }
+
+    public string Root { get; } = Path.Combine(Path.GetTempPath(), "plugin-tests-" + Guid.NewGuid().ToString("N"));
+    public GlobalAppSettings Settings { get; }
+    public PluginHost.Host Host { get; }
+
+    public Timeline Timeline(string type, string name, Dictionary<string, object> properties = null)
+    {
+        var timeline = Host.Registry.Create(type, name);
+        foreach (var (key, value) in properties ?? new())
+            timeline.Properties[key] = value;
+        return timeline;
+    }
+
+    public void Dispose()
+    {
+        Host.Dispose();
+        Directory.Delete(Root, true);
+    }
+}
