@@ -1,29 +1,21 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using Oblatix.ManicTime.Client.Plugins;
-using Oblatix.ManicTime.Common.Languages;
-using Oblatix.ManicTime.Common.Servers.Repositories;
-using Oblatix.ManicTime.Common.Web;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Plugins.Tags;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.ManicTimeGrammar;
-using Oblatix.ManicTime.Shared.OfflineData;
-using Oblatix.ManicTime.Shared.Services;
-using Oblatix.ManicTime.Shared.Time;
-using ManicTime.Office365Calendar.Framework.Helpers;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 
 /// <summary>
-/// Lists calendar activities for a timeline between two dates by comparing the lists taken at both
-/// bounds.
+/// Lists a timeline's calendar events as activities for a range of day numbers, one day at a time,
+/// newest day first.
 /// </summary>
 public class ExchangeCalendarActivityFetcher : IActivityFetcher
 {
@@ -49,20 +41,26 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
     public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query,
         DefaultNodeBehavior defaultNodeBehavior)
     {
-        DayStartShift dayShift = new DayStartShift(_globalAppSettings.DayStartShiftHours, _globalAppSettings.DayStartShiftMinutes);
-        Func<Group> groups = () => _timelineEntityFactory.Create<Group>(timeline);
-        Func<Activity> activities = () => _timelineEntityFactory.Create<Activity>(timeline);
-        var activitiesOnStart = _ipe.StartListedActivities(groups, "", activities, startDate);
-        // The end bound is pushed forward by the day start shift, so a day that starts late still
-        // includes its last shifted hours.
-        var activitiesOnEnd = _ipe.EndListedActivities(groups, "", activities, endDate + dayShift.DurationSeconds);
+        var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+        // Read once per enumeration, so every day in the range uses the same day start shift.
+        var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
+        // A timeline with a stored token seeds the shared credentials, as the day-view loader does.
+        if (exchangeCalendarTimeline.AccessToken != null)
+            _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
 
-        // Activities listed at the start date are removed from those listed at the end, so only
-        // the difference within the range is returned, ordered by end time. Except relies on the
-        // equality the Activity type defines.
-        foreach (var activity in activitiesOnEnd.Except(activitiesOnStart).OrderBy(a => a.EndTime))
+        // Walks days from endDate down to startDate so the newest day is produced first.
+        for (var date = endDate; date >= startDate; date--)
         {
-            yield return activity;
+            var events = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline,
+                () => _timelineEntityFactory.Create<Group>(timeline),
+                () => _timelineEntityFactory.Create<Activity>(timeline),
+                date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift),
+                _office365CalendarService, _ipe.Decrypt, dayStartShift);
+            // Ordering by end time descending sorts within the day, keeping the newest-first order.
+            foreach (var activity in events.OrderByDescending(a => a.EndTime))
+            {
+                yield return activity;
+            }
         }
     }
 }

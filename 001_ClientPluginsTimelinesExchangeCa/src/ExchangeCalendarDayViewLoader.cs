@@ -3,31 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
-using Oblatix.ManicTime.Client.Views.DayView;
-using Oblatix.ManicTime.Common.Caching;
-using Oblatix.ManicTime.Common.Helpers;
-using Oblatix.ManicTime.Common.Languages;
-using Oblatix.ManicTime.Common.Servers.Repositories;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Folders;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Plugins.Tags;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.ActivityData;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Extensions;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Http;
-using Oblatix.ManicTime.Shared.ManicTimeGrammar;
-using Oblatix.ManicTime.Shared.OfflineData;
-using Oblatix.ManicTime.Shared.Services;
-using Oblatix.ManicTime.Shared.Time;
-using ManicTime.Office365Calendar.Framework.Constants;
-using ManicTime.Office365Calendar.Framework.Helpers;
-using ManicTime.Office365Calendar.Framework.Helpers.Event;
-using Microsoft.Identity.Client;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 
@@ -57,8 +41,8 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
         DateTime toLocalTime,
         Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
     {
-        // Loading runs on a worker thread, so onLoadComplete is called off the calling thread,
-        // exactly once on each path out of the loop.
+        // Loading runs on a worker thread, so onLoadComplete is called off the calling thread:
+        // once for each loaded timeline, and once more on the failure that ends the loop.
         ThreadHelper.QueueUserWorkItem(delegate
         {
             // With no timelines the loop body never runs and onLoadComplete is never called.
@@ -69,18 +53,17 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
 
                 try
                 {
-                    Func<Group> groups = () => _timelineEntityFactory.Create<Group>(timeline);
-                    Func<Activity> activities2 = () => _timelineEntityFactory.Create<Activity>(timeline);
-                    var wouldUpdateWithLastSync = _ipe.WouldUpdateWithLastSync(groups, activities2);
+                    var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+                    // A timeline with a stored token seeds the shared credentials, as the add/edit
+                    // page does; a user-name timeline goes to the legacy API without them.
+                    if (exchangeCalendarTimeline.AccessToken != null)
+                        _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
 
-                    // When an update with the last sync is pending, the exact range is used;
-                    // otherwise the end is widened to the end of its day.
-                    activities =
-                        wouldUpdateWithLastSync
-                            ? _ipe.GetListedActivities(groups, activities2, fromLocalTime.ToUni(), toLocalTime.ToUni(),
-                                "", false)
-                            : _ipe.GetListedActivities(groups, activities2, fromLocalTime.ToUni(),
-                                toLocalTime.ToUni().ToEndOfDayTime(), "", false);
+                    activities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline,
+                        () => _timelineEntityFactory.Create<Group>(timeline),
+                        () => _timelineEntityFactory.Create<Activity>(timeline),
+                        fromLocalTime, toLocalTime, _office365CalendarService, _ipe.Decrypt,
+                        _globalAppSettings.GetSnapshot().GetDayStartShift());
                 }
                 catch (CommunicationException)
                 {
@@ -103,12 +86,10 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                     return;
                 }
 
-                // Every timeline receives the same activity array, taken from the first key only,
-                // because the loop breaks right after this call.
+                // Each timeline is reported with its own activities, one callback per timeline.
                 onLoadComplete(
-                    timelinesWithTimestamps.Keys.ToDictionary((Timeline a) => a,
+                    new[] { timeline }.ToDictionary((Timeline a) => a,
                         _ => new DayViewLoadResult(activities, new Folder[0], null)), null);
-                break;
             }
         });
     }

@@ -87,10 +87,10 @@ public static class ExchangeCalendarImporter
 
             timeLineActivity.SourceId = calendarItem.Id;
 
-            // Builds "Subject at Location)" and adds " [a, b]" when there are categories, for
-            // example "Sync at Room 1) [Work]".
+            // Builds "Subject at Location" and adds " [a, b]" when there are categories, for
+            // example "Sync at Room 1 [Work]".
             timeLineActivity.DisplayName = calendarItem.Subject + (string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? "" : " at " +
-                    calendarItem.Location.DisplayName + ")") +
+                    calendarItem.Location.DisplayName) +
                     (calendarItem.Categories != null && calendarItem.Categories.Count > 0
                         ? " [" + string.Join(", ", calendarItem.Categories) + "]"
                         : "");
@@ -147,12 +147,20 @@ public static class ExchangeCalendarImporter
                 continue;
             }
 
+            // An item of the widened fetch that lies wholly before from or after to belongs to
+            // another day and is skipped, so clipping never gives an end before the start.
+            if (!calendarItem.IsAllDayEvent &&
+                (calendarItem.End.ToLocalTime() <= from || calendarItem.Start.ToLocalTime() >= to))
+            {
+                continue;
+            }
+
             var timeLineActivity = getNewActivity();
 
             timeLineActivity.SourceId = calendarItem.ItemId.Id;
 
             timeLineActivity.DisplayName = calendarItem.Subject +
-                (!string.IsNullOrEmpty(calendarItem.Location) ? " at " + calendarItem.Location + ")" : "") +
+                (!string.IsNullOrEmpty(calendarItem.Location) ? " at " + calendarItem.Location : "") +
                 (calendarItem.Categories != null && calendarItem.Categories.Length > 0
                     ? " [" + string.Join(", ", calendarItem.Categories) + "]"
                     : "");

@@ -2,10 +2,9 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ClientPlugins.Timelines.ExchangeCalendar.Model;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 
@@ -37,11 +36,11 @@ public class Office365CalendarService
 	{
 		// Renews when the token expires within three minutes, so a token that is still valid at
 		// the check cannot lapse while the following request is in flight.
-		if (_globCredentials.ExpiresOn < DateTime.UtcNow.AddMinutes(3))
+		if (_globCredentials.ValidUntilUtc < DateTime.UtcNow.AddMinutes(3))
 		{
 			// With no token cache there is nothing to renew silently, so a full sign-in is needed;
 			// otherwise the cached token is refreshed without prompting.
-			if (_globCredentials.TokenCache == null)
+			if (_globCredentials.ExchangeSerializedTokenCache == null)
 				await _authentication.AuthenticateAsync(cancellationToken).ConfigureAwait(false);
 			else
 				await _authentication.RefreshTokenSilentlyAsync(false, cancellationToken).ConfigureAwait(false);
@@ -56,14 +55,14 @@ public class Office365CalendarService
 	private void SyncTokenWithTimeline(ExchangeCalendarTimeline timeline)
 	{
 		timeline.AccessToken = _globCredentials.AccessToken;
-		timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ExpiresOn);
-		timeline.SerializedTokenCache = _globCredentials.TokenCache.Select(a => (int)a).ToArray();
+		timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
+		timeline.SerializedTokenCache = _globCredentials.ExchangeSerializedTokenCache.Select(a => (int)a).ToArray();
 
 		// Blocks on the save; the returned timestamp must be copied back so the next save of this
 		// timeline uses the current version.
 		var result = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
 		timeline.Timestamp = result.Timestamp;
-		timeline.SerializedTokenCacheFormat = _globCredentials.TokenCacheFormat;
+		timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
 	}
 
 	public async Task<CalendarItem[]> GetCalendarItems(

@@ -27,6 +27,7 @@ public class Host : IDisposable
 {
     public static readonly string[] PartNames =
     [
+        "ClientPlugins.Timelines.ExchangeCalendar",
         "ClientPlugins.Timelines.OutlookCalendar",
     ];
 
@@ -156,7 +157,7 @@ public class Host : IDisposable
             {
                 lock (results)
                 {
-                    foreach (var timeline in loaded?.Keys.ToArray() ?? pending.ToArray())
+                    foreach (var timeline in ((IEnumerable<Timeline>) loaded?.Keys ?? pending).Where(pending.Contains).ToArray())
                     {
                         results.Add(new DayViewTimelineResult(timeline, loaded?[timeline], error));
                         pending.Remove(timeline);

@@ -30,6 +30,19 @@ public sealed class TestHost : IDisposable
         return timeline;
     }
 
+    /// <summary>The calendar services' stand-in on the README's example data, with the address settings pointing at it.</summary>
+    public static readonly CalendarServer.CalendarServer CalendarServices = StartCalendarServer();
+
+    private static CalendarServer.CalendarServer StartCalendarServer()
+    {
+        var server = new CalendarServer.CalendarServer(Path.Combine(AppContext.BaseDirectory, "calendar-data.json"));
+        server.SetAddressSettings();
+        return server;
+    }
+
+    public static DateTime Local(int day, int hour, int minute = 0) =>
+        new DateTimeOffset(2026, 12, day, hour, minute, 0, TimeSpan.Zero).LocalDateTime;
+
     public void Dispose()
     {
         Host.Dispose();

@@ -1,11 +1,9 @@
-using Finkit.ManicTime.Client.FeatureConfiguration;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
 
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
 
-using Finkit.ManicTime.Common.Instructions;
 using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
