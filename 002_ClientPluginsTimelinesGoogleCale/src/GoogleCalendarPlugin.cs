@@ -1,3 +1,5 @@
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -18,7 +20,9 @@ public class GoogleCalendarPlugin
     private const string NameTranslationKey = "ManicTime.Plugin.GoogleCalendar.Name";
 
     public GoogleCalendarPlugin(
-        ITranslator translator)
+        ITranslator translator,
+        ISourceTypeRegistry sourceTypeRegistry,
+        Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel)
     {
         var singleGroupLabelName = translator.GetTranslation("ManicTime.Plugin.Common.Group");
         var groupName = translator.GetTranslation("ManicTime.Plugin.SingleGroup.Name");
@@ -33,5 +37,6 @@ public class GoogleCalendarPlugin
         // The default display name comes from the timeline type, not from the translated name.
         RegisterWithDi.RegisterTimeline(new GoogleCalendarTimeline(timelineType, TimelineTypeName, name,
             t => t.TimelineType.GetDefaultDisplayName()));
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createAddGoogleCalendarTimelineViewModel);
     }
 }

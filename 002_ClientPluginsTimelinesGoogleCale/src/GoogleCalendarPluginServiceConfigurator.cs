@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
@@ -23,5 +24,7 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
         services.AddSingleton<GoogleCalendarImporter>();
+        // The add page is transient, so each add-timeline session gets a fresh one.
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the calendar services the parts talk to: Microsoft Graph's calendar view and mailbox
-// settings, Exchange Web Services' FindItem, and Google Calendar v3's calendar list, calendar,
-// events and colours. It answers on 127.0.0.1 from a JSON data file, filtering by the asked range,
+// settings, Exchange Web Services' FindItem, and Google Calendar v3's calendar list and its
+// entries, events and colours. It answers on 127.0.0.1 from a JSON data file, filtering by the asked range,
 // paging, and refusing a request whose credentials the data file does not hold.
 using System.Globalization;
 using System.Net;
@@ -101,9 +101,10 @@ public sealed class CalendarServer : IDisposable
                     return Error(401, "Request had invalid authentication credentials.");
                 case ["google", "users", "me", "calendarList"]:
                     return Page(Calendars().Select(c => c.DeepClone()), query["pageToken"], "items", c => c.AsObject().Remove("events"));
-                case ["google", "calendars", var id]:
-                    var calendar = Calendar(id);
-                    return calendar == null ? Error(404, "Not Found") : Json(new JsonObject { ["id"] = id, ["summary"] = calendar["summary"]!.DeepClone() });
+                case ["google", "users", "me", "calendarList", var id]:
+                    var entry = Calendar(id)?.DeepClone();
+                    entry?.AsObject().Remove("events");
+                    return entry == null ? Error(404, "Not Found") : Json(entry);
                 case ["google", "calendars", var id, "events"]:
                     return GoogleEvents(Calendar(id), query);
                 case ["google", "colors"]:

@@ -28,6 +28,7 @@ public class Host : IDisposable
     public static readonly string[] PartNames =
     [
         "ClientPlugins.Timelines.ExchangeCalendar",
+        "ClientPlugins.Timelines.GoogleCalendar",
         "ClientPlugins.Timelines.OutlookCalendar",
     ];
 

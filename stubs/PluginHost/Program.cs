@@ -30,7 +30,16 @@ var settings = new GlobalAppSettings(Path.GetFullPath(options.GetValueOrDefault(
 settings.Set("#LocalSettings/JumpListIntegration/IsEnabled", (bool?) (options.GetValueOrDefault("jump-lists", "off") == "on"));
 using var host = new Host(settings, Path.GetFullPath(options.GetValueOrDefault("content", "content")));
 foreach (var part in Host.PartNames)
-    host.LoadPart(part);
+{
+    try
+    {
+        host.LoadPart(part);
+    }
+    catch (Exception ex)
+    {
+        Console.Error.WriteLine($"{part} did not load: {(ex.InnerException ?? ex).Message}");
+    }
+}
 
 switch (arguments[0])
 {

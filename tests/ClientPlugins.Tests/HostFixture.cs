@@ -37,6 +37,7 @@ public sealed class TestHost : IDisposable
     {
         var server = new CalendarServer.CalendarServer(Path.Combine(AppContext.BaseDirectory, "calendar-data.json"));
         server.SetAddressSettings();
+        Environment.SetEnvironmentVariable("GOOGLE_CLIENT_SECRETS", Path.Combine(AppContext.BaseDirectory, "client_secrets.json"));
         return server;
     }
 

@@ -228,11 +228,11 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         }
         else if (credential != null)
         {
-            googleCalendarTimeline = (GoogleCalendarTimeline)timelineFactory.Create("GoogleCalendarTimeline", "Google Calendar");
+            googleCalendarTimeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "Google Calendar");
             // A new timeline is typed and bound to the key used during sign-in, so it reads the
             // same stored credential later.
             googleCalendarTimeline.SourceAddress = "";
-            googleCalendarTimeline.SourceTypeName = "GoogleCalendarTimeline";
+            googleCalendarTimeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
             googleCalendarTimeline.TimelineKey = timelineKey;
         }
         else
