@@ -11,7 +11,6 @@ using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -30,6 +29,7 @@ public class Host : IDisposable
         "ClientPlugins.Timelines.ExchangeCalendar",
         "ClientPlugins.Timelines.GoogleCalendar",
         "ClientPlugins.Timelines.OutlookCalendar",
+        "Plugins.CustomTitle",
     ];
 
     private readonly string contentRoot;
