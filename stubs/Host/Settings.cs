@@ -110,9 +110,8 @@ namespace Finkit.ManicTime.Common
 {
     public static class DateTimeHelper
     {
-        /// <summary>A time as the host keeps it: local, whatever kind it came with.</summary>
-        public static DateTime FromUnshiftedDateTime(DateTime time) =>
-            time.Kind == DateTimeKind.Utc ? time.ToLocalTime() : DateTime.SpecifyKind(time, DateTimeKind.Local);
+        /// <summary>A time as the host keeps it: a UTC time turned local, any other as it is.</summary>
+        public static DateTime FromUnshiftedDateTime(DateTime time) => time.Kind == DateTimeKind.Utc ? time.ToLocalTime() : time;
     }
 }
 
