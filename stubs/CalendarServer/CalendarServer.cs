@@ -138,7 +138,7 @@ public sealed class CalendarServer : IDisposable
     }
 
     private static IEnumerable<JsonNode> Overlapping(JsonNode owner, TimeZoneInfo zone, DateTimeOffset from, DateTimeOffset to) =>
-        owner["events"]!.AsArray().Where(e => Instants(e, zone).Start < to && Instants(e, zone).End > from);
+        owner["events"]!.AsArray().Where(e => Instants(e, zone) is var (start, end) && start < to && end > from);
 
     private static TimeZoneInfo Zone(JsonNode owner) => TimeZoneInfo.FindSystemTimeZoneById((string) owner["timeZone"] ?? "UTC");
 
@@ -158,16 +158,16 @@ public sealed class CalendarServer : IDisposable
             ["dateTime"] = TimeZoneInfo.ConvertTime(instant, zone).ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture),
             ["timeZone"] = zoneName
         };
-        var page = new JsonArray(items.Skip(skip).Take(top).Select(e => (JsonNode) new JsonObject
+        var page = new JsonArray(items.Skip(skip).Take(top).Select(e => Instants(e, Zone(mailbox)) is var (start, end) ? (JsonNode) new JsonObject
         {
             ["id"] = (string) e["id"],
             ["subject"] = (string) e["subject"],
             ["isAllDay"] = (bool?) e["isAllDay"] ?? false,
-            ["start"] = Time(Instants(e, Zone(mailbox)).Start),
-            ["end"] = Time(Instants(e, Zone(mailbox)).End),
+            ["start"] = Time(start),
+            ["end"] = Time(end),
             ["location"] = new JsonObject { ["displayName"] = (string) e["location"] ?? "" },
             ["categories"] = e["categories"]?.DeepClone() ?? new JsonArray()
-        }).ToArray());
+        } : null).ToArray());
         var result = new JsonObject { ["value"] = page };
         if (skip + top < items.Count)
         {

@@ -185,7 +185,7 @@ namespace Finkit.ManicTime.Client.TimelineVisuals
         public List<TimelineType> TimelineTypes { get; } = new();
         public Dictionary<string, Func<Timeline>> TimelineFactories { get; } = new();
         public Dictionary<string, Timeline> TimelineTemplates { get; } = new();
-        public Dictionary<string, List<Func<object>>> EntityFactories { get; } = new();
+        public Dictionary<string, List<(Type Type, Func<object> Create)>> EntityFactories { get; } = new();
         public Dictionary<string, IActivityFetcher> ActivityFetchers { get; } = new();
         public Dictionary<string, IDayViewLoader> DayViewLoaders { get; } = new();
         public Dictionary<string, SourceType> SourceTypes { get; } = new();
@@ -201,8 +201,8 @@ namespace Finkit.ManicTime.Client.TimelineVisuals
         public void RegisterTimelineEntityFactory<T>(string timelineTypeName, Func<T> createEntity) where T : class
         {
             if (!EntityFactories.TryGetValue(timelineTypeName, out var factories))
-                EntityFactories[timelineTypeName] = factories = new List<Func<object>>();
-            factories.Add(createEntity);
+                EntityFactories[timelineTypeName] = factories = new List<(Type, Func<object>)>();
+            factories.Add((typeof(T), createEntity));
         }
 
         public void RegisterTimelineTemplate(Timeline timeline)
@@ -246,8 +246,8 @@ namespace Finkit.ManicTime.Client.TimelineVisuals
         {
             if (EntityFactories.TryGetValue(timeline.SourceTypeName, out var factories))
                 foreach (var factory in factories)
-                    if (factory() is T entity)
-                        return entity;
+                    if (typeof(T).IsAssignableFrom(factory.Type))
+                        return (T) factory.Create();
             if (typeof(T) == typeof(Group))
                 return new Group() as T;
             if (typeof(T) == typeof(Activity))

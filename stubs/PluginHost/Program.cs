@@ -50,7 +50,7 @@ switch (arguments[0])
         foreach (var name in registry.TimelineFactories.Keys.Union(registry.TimelineTemplates.Keys))
             Console.WriteLine($"timeline: {name}");
         foreach (var (name, factories) in registry.EntityFactories)
-            Console.WriteLine($"entity factories: {name} ({string.Join(", ", factories.Select(f => f().GetType().Name))})");
+            Console.WriteLine($"entity factories: {name} ({string.Join(", ", factories.Select(f => f.Create().GetType().Name))})");
         foreach (var (name, loader) in registry.DayViewLoaders)
             Console.WriteLine($"day-view loader: {name} ({loader.GetType().Name})");
         foreach (var (name, fetcher) in registry.ActivityFetchers)
