@@ -166,6 +166,8 @@ namespace Finkit.ManicTime.Client.Timelines.Sources
             Timeline = timeline;
             View = view;
             Title = title;
+            // The page's view edits the timeline it is given.
+            view.DataContext = timeline;
         }
 
         public Timeline Timeline { get; }
