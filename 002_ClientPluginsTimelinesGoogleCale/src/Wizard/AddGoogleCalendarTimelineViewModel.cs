@@ -145,6 +145,12 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         }
     }
 
+    /// <summary>True while the connection status shows and there is an error to show with it.</summary>
+    public bool HasConnectionError => ConnectionStatusVisible && Error != null;
+
+    /// <summary>The status line while the connection status shows; null while it is hidden.</summary>
+    public string ConnectionStatusText => ConnectionStatusVisible ? (ConnectionSuccessful ? "Connected." : "Not connected.") : null;
+
     public override async void OnViewLoaded(bool isReloaded)
     {
         base.OnViewLoaded(isReloaded);
