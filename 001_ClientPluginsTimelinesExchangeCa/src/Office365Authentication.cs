@@ -87,9 +87,10 @@ public class Office365Authentication
             }
             else
             {
-                // Other failures are only logged, so the shared credentials keep their previous
-                // values.
+                // Other failures are logged and passed on, so the shared credentials keep their
+                // previous values and the caller neither saves nor uses them as renewed.
                 ApplicationLog.WriteError(ex);
+                throw;
             }
         }
     }

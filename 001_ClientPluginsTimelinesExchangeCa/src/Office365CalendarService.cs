@@ -57,12 +57,12 @@ public class Office365CalendarService
 		timeline.AccessToken = _globCredentials.AccessToken;
 		timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
 		timeline.SerializedTokenCache = _globCredentials.ExchangeSerializedTokenCache.Select(a => (int)a).ToArray();
+		timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
 
 		// Blocks on the save; the returned timestamp must be copied back so the next save of this
 		// timeline uses the current version.
 		var result = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
 		timeline.Timestamp = result.Timestamp;
-		timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
 	}
 
 	public async Task<CalendarItem[]> GetCalendarItems(

@@ -61,21 +61,21 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             if (CalendarColors is null)
                 await LoadCalendarColors(timelineKey);
 
-            var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
             return await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors!)
                 .ConfigureAwait(false);
         }
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
             var calendarList = await GoogleApiService.GetCalendarListAsync(service);
             return calendarList.Items.Select(ConvertCalendarListEntryToCalendarListItem).ToArray();
         }
 
         private async Task LoadCalendarColors(string key)
         {
-            var service = await GetCalendarServiceAsync(key).ConfigureAwait(false);
+            using var service = await GetCalendarServiceAsync(key).ConfigureAwait(false);
 
             _calendarColors = await GoogleApiService.GetColorsAsync(service);
         }

@@ -44,8 +44,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         }
 
         /// <summary>
-        /// This accepts category colour indexes 0 to 25 only. Any other value throws, which aborts
-        /// GetEvents.
+        /// This accepts category colour indexes 0 to 25 only. Any other value throws. GetEvents passes
+        /// none: a category with no colour gets a colour generated from its name there.
         /// </summary>
         public static int MapOutlookColorToColor(int outlookColor)
         {
@@ -198,7 +198,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         Group group = getNewGroup();
                         group.DisplayName = Utils(category, "Name", BindingFlags.GetProperty, Array.Empty<object>()).ToString();
                         group.DisplayKey = group.DisplayName;
-                        group.Color = OutlookGroups.MapOutlookColorToColor((int)Utils(category, "Color", BindingFlags.GetProperty, Array.Empty<object>()));
+                        var categoryColor = (int)Utils(category, "Color", BindingFlags.GetProperty, Array.Empty<object>());
+                        group.Color = (categoryColor >= 0 && categoryColor <= 25) ? OutlookGroups.MapOutlookColorToColor(categoryColor) : RandomColorGenerator.GetRandomColor(group.DisplayName);
                         group.SourceId = group.DisplayName;
                         groups.Add(group);
                     }
@@ -324,6 +325,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         Marshal.ReleaseComObject(appItem);
                         appItem = Utils(restrictedItems, "GetNext", BindingFlags.InvokeMethod);
                     }
+                    Marshal.ReleaseComObject(restrictedItems);
                     Marshal.ReleaseComObject(calendarItems);
                     Marshal.ReleaseComObject(calendarFolder);
                 }

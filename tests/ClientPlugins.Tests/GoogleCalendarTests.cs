@@ -18,12 +18,15 @@ public class GoogleCalendarTests : IDisposable
     {
         _ = CalendarServices;
         test = new TestHost(Part);
-        // The user's stored sign-in, as the Google library keeps it in the part's content folder.
-        File.WriteAllText(Path.Combine(test.Root, "content", Part, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-signed-in"),
-            $$"""{"access_token": "google-token", "token_type": "Bearer", "expires_in": 3600, "IssuedUtc": "{{DateTime.UtcNow:o}}"}""");
+        StoreSignIn("signed-in", "google-token");
     }
 
     public void Dispose() => test.Dispose();
+
+    /// <summary>The user's stored sign-in, as the Google library keeps it in the part's content folder.</summary>
+    private void StoreSignIn(string timelineKey, string accessToken) =>
+        File.WriteAllText(Path.Combine(test.Root, "content", Part, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-" + timelineKey),
+            $$"""{"access_token": "{{accessToken}}", "token_type": "Bearer", "expires_in": 3600, "IssuedUtc": "{{DateTime.UtcNow:o}}"}""");
 
     private Timeline Timeline(params string[] calendars) =>
         test.Timeline(Type, "calendars", new() { ["TimelineKey"] = "signed-in", ["CalendarsToShow"] = calendars });
@@ -89,5 +92,20 @@ public class GoogleCalendarTests : IDisposable
         {
             Environment.SetEnvironmentVariable("GOOGLE_CLIENT_SECRETS", secrets);
         }
+    }
+
+    [Fact]
+    public async Task EditPageShowsARefusedSignInAsItsError()
+    {
+        StoreSignIn("refused", "revoked-token");
+        var page = (AddGoogleCalendarTimelineViewModel) test.Host.Registry.AddTimelineViewModelFactories[Type]();
+        page.State.EditedTimeline = test.Timeline(Type, "calendars", new() { ["TimelineKey"] = "refused" });
+
+        page.OnViewLoaded(false);
+        for (var i = 0; i < 100 && page.Error == null; i++)
+            await Task.Delay(100);
+
+        Assert.IsType<Google.GoogleApiException>(page.Error);
+        Assert.False(page.ConnectionSuccessful);
     }
 }

@@ -238,11 +238,13 @@ public partial class AddExchangeCalendarSourceTimelineViewModel: WizardModel<Tim
   public override bool IsLastPage => true;
   protected override void OnCancel()
   {
-    // Closing is requested only when a connection attempt is in flight.
-    if (this.cts != null)
+    // Closing is requested only when a connection attempt is in flight. The source is taken once,
+    // as the attempt's finally block may clear the field on a worker thread meanwhile.
+    var source = Interlocked.Exchange(ref this.cts, null);
+    if (source != null)
     {
-      cts.Cancel();
-      cts.Dispose();
+      source.Cancel();
+      source.Dispose();
       this.OnCloseRequested(MessageButtons.Cancel);
     }
   }

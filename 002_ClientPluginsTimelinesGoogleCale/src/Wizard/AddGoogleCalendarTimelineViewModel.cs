@@ -91,9 +91,10 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
                 return;
             error = value;
             OnPropertyChanged("HasConnectionError");
-            // Every assignment of a different value shows the error dialog, including from
-            // SaveTimeline.
-            ViewHelper.ShowError(WindowHost, error);
+            // Every assignment of a different error shows the error dialog, including from
+            // SaveTimeline; clearing it shows none.
+            if (error != null)
+                ViewHelper.ShowError(WindowHost, error);
         }
     }
 
@@ -161,7 +162,15 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         {
             bool flag2 = string.IsNullOrEmpty(State.EditedTimeline.DisplayName);
             Title = flag2 ? Translation.Current["Google Calendar"] : State.EditedTimeline.DisplayName;
-            await RefreshCalendarList();
+            try
+            {
+                await RefreshCalendarList();
+            }
+            catch (Exception ex)
+            {
+                // Async void, as Authorize is: a failure is shown in Error instead of escaping.
+                Error = ex;
+            }
         }
         AuthorizeCommand.CanExecute = flag;
     }
@@ -172,6 +181,9 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
     /// </summary>
     private async void Authorize()
     {
+        // A new attempt starts without the last attempt's error, and its status shows again when it ends.
+        Error = null;
+        ConnectionStatusVisible = false;
         IsRefreshing = true;
         try
         {
