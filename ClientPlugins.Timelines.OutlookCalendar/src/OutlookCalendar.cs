@@ -9,6 +9,7 @@ using Finkit.ManicTime.Common.Win32.COM;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
@@ -17,6 +18,18 @@ using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
+    /// <summary>
+    /// One selected calendar as stored in the timeline properties.
+    /// </summary>
+    public class OutlookCalendar
+    {
+        public string Name { get; set; }
+
+        public int Color { get; set; }
+
+        public string OutlookCalendarId { get; set; }
+    }
+
     public class OutlookGroups : List<Group>
     {
 
