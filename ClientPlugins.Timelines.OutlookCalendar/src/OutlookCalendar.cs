@@ -125,25 +125,25 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
         private static void addCalendarFoldersRecursive(List<OutlookCalendarFolder> returnFolders, string parentName, object calendarFolders, int depth)
         {
-            object innerFolder = Utils(calendarFolders, "GetFirst", BindingFlags.InvokeMethod);
+            object innerFolder = InvokeMember(calendarFolders, "GetFirst", BindingFlags.InvokeMethod);
             while (innerFolder != null)
             {
                 try
                 {
-                    var folderType = (int)Utils(innerFolder, "DefaultItemType", BindingFlags.GetProperty, Array.Empty<object>());
-                    var folderName = Utils(innerFolder, "Name", BindingFlags.GetProperty, Array.Empty<object>());
+                    var folderType = (int)InvokeMember(innerFolder, "DefaultItemType", BindingFlags.GetProperty, Array.Empty<object>());
+                    var folderName = InvokeMember(innerFolder, "Name", BindingFlags.GetProperty, Array.Empty<object>());
                     // A DefaultItemType of 1 marks a folder that holds appointments; only such
                     // folders are returned.
                     if (folderType == 1)
                     {
-                        var folderId = Utils(innerFolder, "EntryID", BindingFlags.GetProperty, Array.Empty<object>());
+                        var folderId = InvokeMember(innerFolder, "EntryID", BindingFlags.GetProperty, Array.Empty<object>());
                         returnFolders.Add(new OutlookCalendarFolder
                         {
                             Name = (string.IsNullOrEmpty(parentName)) ? folderName.ToString() : (parentName + @"\" + ((folderName != null) ? folderName.ToString() : null)),
                             Id = folderId.ToString()
                         });
                     }
-                    object innerFolders = Utils(innerFolder, "Folders", BindingFlags.GetProperty, Array.Empty<object>());
+                    object innerFolders = InvokeMember(innerFolder, "Folders", BindingFlags.GetProperty, Array.Empty<object>());
                     // Folders below depth 1 are searched only under calendar folders. Top-level
                     // stores and their direct children are always walked, so calendars nested
                     // beneath non-calendar folders deeper down are not listed.
@@ -162,7 +162,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     Marshal.ReleaseComObject(innerFolder);
                     // The next folder is fetched in finally, so an error on one folder is logged
                     // and the walk continues. The walk ends when GetNext returns null.
-                    innerFolder = Utils(calendarFolders, "GetNext", BindingFlags.InvokeMethod);
+                    innerFolder = InvokeMember(calendarFolders, "GetNext", BindingFlags.InvokeMethod);
                 }
             }
         }
@@ -196,8 +196,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     ApplicationLog.WriteError(ex);
                     OutlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
                 }
-                dynamic session = Utils(OutlookApplication, "Session", BindingFlags.GetProperty, Array.Empty<object>());
-                dynamic mapiNameSpace = Utils(OutlookApplication, "GetNamespace", BindingFlags.InvokeMethod, new object[] { "MAPI" });
+                dynamic session = InvokeMember(OutlookApplication, "Session", BindingFlags.GetProperty, Array.Empty<object>());
+                dynamic mapiNameSpace = InvokeMember(OutlookApplication, "GetNamespace", BindingFlags.InvokeMethod, new object[] { "MAPI" });
                 List<Activity> activities = new List<Activity>();
                 OutlookGroups groups = new OutlookGroups();
                 try
@@ -205,13 +205,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     // A COMException while reading categories is swallowed. Events are still
                     // imported, and with useCategories every item then lands in the calendar's
                     // default group.
-                    IEnumerable categories = (IEnumerable)Utils(mapiNameSpace, "Categories", BindingFlags.GetProperty, Array.Empty<object>());
+                    IEnumerable categories = (IEnumerable)InvokeMember(mapiNameSpace, "Categories", BindingFlags.GetProperty, Array.Empty<object>());
                     foreach (object category in categories)
                     {
                         Group group = getNewGroup();
-                        group.DisplayName = Utils(category, "Name", BindingFlags.GetProperty, Array.Empty<object>()).ToString();
+                        group.DisplayName = InvokeMember(category, "Name", BindingFlags.GetProperty, Array.Empty<object>()).ToString();
                         group.DisplayKey = group.DisplayName;
-                        var categoryColor = (int)Utils(category, "Color", BindingFlags.GetProperty, Array.Empty<object>());
+                        var categoryColor = (int)InvokeMember(category, "Color", BindingFlags.GetProperty, Array.Empty<object>());
                         group.Color = (categoryColor >= 0 && categoryColor <= 25) ? OutlookGroups.MapOutlookColorToColor(categoryColor) : RandomColorGenerator.GetRandomColor(group.DisplayName);
                         group.SourceId = group.DisplayName;
                         groups.Add(group);
@@ -234,13 +234,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     {
                         // A null id selects the default calendar folder; 9 is the folder constant
                         // passed to GetDefaultFolder.
-                        calendarFolder = Utils(mapiNameSpace, "GetDefaultFolder", BindingFlags.InvokeMethod, new object[] { 9 });
+                        calendarFolder = InvokeMember(mapiNameSpace, "GetDefaultFolder", BindingFlags.InvokeMethod, new object[] { 9 });
                     }
                     else
                     {
-                        calendarFolder = Utils(session, "GetFolderFromID", BindingFlags.InvokeMethod, new object[] { outlookCalendar.OutlookCalendarId });
+                        calendarFolder = InvokeMember(session, "GetFolderFromID", BindingFlags.InvokeMethod, new object[] { outlookCalendar.OutlookCalendarId });
                     }
-                    dynamic calendarItems = Utils(calendarFolder, "Items", BindingFlags.GetProperty);
+                    dynamic calendarItems = InvokeMember(calendarFolder, "Items", BindingFlags.GetProperty);
                     Group defaultGroup = getNewGroup();
                     defaultGroup.Color = outlookCalendar.Color;
                     defaultGroup.DisplayName = outlookCalendar.Name;
@@ -251,10 +251,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     // IncludeRecurrences is set, and both must run before Restrict, so that
                     // recurring appointments expand into individual occurrences in the restricted
                     // collection.
-                    Utils(calendarItems, "Sort", BindingFlags.InvokeMethod, new object[] { "[Start]", false });
-                    Utils(calendarItems, "IncludeRecurrences", BindingFlags.SetProperty, new object[] { true });
-                    dynamic restrictedItems = Utils(calendarItems, "Restrict", BindingFlags.InvokeMethod, new object[] { restrictPeriodFilter });
-                    object appItem = Utils(restrictedItems, "GetFirst", BindingFlags.InvokeMethod);
+                    InvokeMember(calendarItems, "Sort", BindingFlags.InvokeMethod, new object[] { "[Start]", false });
+                    InvokeMember(calendarItems, "IncludeRecurrences", BindingFlags.SetProperty, new object[] { true });
+                    dynamic restrictedItems = InvokeMember(calendarItems, "Restrict", BindingFlags.InvokeMethod, new object[] { restrictPeriodFilter });
+                    object appItem = InvokeMember(restrictedItems, "GetFirst", BindingFlags.InvokeMethod);
                     // The map is keyed by the lowercased subject, so subjects that differ only in
                     // case share one group, which is named after the first spelling seen. The map
                     // is rebuilt for each calendar, so the same subject in two calendars gets
@@ -263,9 +263,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     while (appItem != null)
                     {
-                        var appStart = (DateTime)Utils(appItem, "Start", BindingFlags.GetProperty);
-                        var appEnd = (DateTime)Utils(appItem, "End", BindingFlags.GetProperty);
-                        var isAllDayEvent = (bool)Utils(appItem, "AllDayEvent", BindingFlags.GetProperty);
+                        var appStart = (DateTime)InvokeMember(appItem, "Start", BindingFlags.GetProperty);
+                        var appEnd = (DateTime)InvokeMember(appItem, "End", BindingFlags.GetProperty);
+                        var isAllDayEvent = (bool)InvokeMember(appItem, "AllDayEvent", BindingFlags.GetProperty);
 
                         // Items outside the period are skipped here even though Restrict already
                         // filtered them. With IncludeRecurrences the restricted set can still
@@ -277,20 +277,20 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             // Each item is released before the next is fetched, so only one
                             // appointment COM object is held at a time.
                             Marshal.ReleaseComObject(appItem);
-                            appItem = Utils(restrictedItems, "GetNext", BindingFlags.InvokeMethod);
+                            appItem = InvokeMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod);
                             continue;
                         }
 
-                        var appName = Utils(appItem, "Subject", BindingFlags.GetProperty).ToString();
-                        var appOrganizer = Utils(appItem, "Organizer", BindingFlags.GetProperty).ToString();
-                        var appLocation = Utils(appItem, "Location", BindingFlags.GetProperty).ToString();
-                        var appId = Utils(appItem, "EntryID", BindingFlags.GetProperty).ToString();
-                        var appBody = Utils(appItem, "Body", BindingFlags.GetProperty).ToString();
+                        var appName = InvokeMember(appItem, "Subject", BindingFlags.GetProperty).ToString();
+                        var appOrganizer = InvokeMember(appItem, "Organizer", BindingFlags.GetProperty).ToString();
+                        var appLocation = InvokeMember(appItem, "Location", BindingFlags.GetProperty).ToString();
+                        var appId = InvokeMember(appItem, "EntryID", BindingFlags.GetProperty).ToString();
+                        var appBody = InvokeMember(appItem, "Body", BindingFlags.GetProperty).ToString();
 
                         Activity activity = getNewActivity();
                         activity.SourceId = appId;
                         activity.DisplayName = appName + ((!string.IsNullOrEmpty(appLocation)) ? " (" + appLocation + ")" : "");
-                        var appCategory = Utils(appItem, "Categories", BindingFlags.GetProperty).ToString();
+                        var appCategory = InvokeMember(appItem, "Categories", BindingFlags.GetProperty).ToString();
                         if (useCategories)
                         {
                             activity.Group = groups.GetGroup(appCategory);
@@ -336,7 +336,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         activities.Add(activity);
 
                         Marshal.ReleaseComObject(appItem);
-                        appItem = Utils(restrictedItems, "GetNext", BindingFlags.InvokeMethod);
+                        appItem = InvokeMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod);
                     }
                     Marshal.ReleaseComObject(restrictedItems);
                     Marshal.ReleaseComObject(calendarItems);
@@ -368,8 +368,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 // This method always starts a client instance through its ProgID and does not
                 // attach to a running one first.
                 OutlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
-                mapiNameSpace = Utils(OutlookApplication, "Session", BindingFlags.GetProperty, Array.Empty<object>());
-                calendarFolders = Utils(mapiNameSpace, "Folders", BindingFlags.GetProperty, Array.Empty<object>());
+                mapiNameSpace = InvokeMember(OutlookApplication, "Session", BindingFlags.GetProperty, Array.Empty<object>());
+                calendarFolders = InvokeMember(mapiNameSpace, "Folders", BindingFlags.GetProperty, Array.Empty<object>());
 
 
                 List<OutlookCalendarFolder> returnCalendarFolders = new List<OutlookCalendarFolder>();
@@ -394,9 +394,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 		/// Members are invoked late-bound through reflection. A missing member or a COM failure
 		/// therefore surfaces at run time as an exception from InvokeMember.
 		/// </summary>
-		private static object Utils(object actionObject, string method, BindingFlags type, params object[] args)
+		private static object InvokeMember(object target, string memberName, BindingFlags bindingFlags, params object[] args)
 		{
-			return actionObject.GetType().InvokeMember(method, type, null, actionObject, args);
+			return target.GetType().InvokeMember(memberName, bindingFlags, null, target, args);
 		}
 	}
 }
