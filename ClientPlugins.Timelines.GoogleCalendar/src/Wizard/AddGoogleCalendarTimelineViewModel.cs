@@ -157,11 +157,10 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         base.OnViewLoaded(isReloaded);
         // Sign-in is enabled only for a new timeline; an existing one reuses its stored key and
         // loads its calendars straight away.
-        bool flag = State.EditedTimeline == null;
-        if (!flag)
+        bool isNewTimeline = State.EditedTimeline == null;
+        if (!isNewTimeline)
         {
-            bool flag2 = string.IsNullOrEmpty(State.EditedTimeline.DisplayName);
-            Title = flag2 ? Translation.Current["Google Calendar"] : State.EditedTimeline.DisplayName;
+            Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Google Calendar"] : State.EditedTimeline.DisplayName;
             try
             {
                 await RefreshCalendarList();
@@ -172,7 +171,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
                 Error = ex;
             }
         }
-        AuthorizeCommand.CanExecute = flag;
+        AuthorizeCommand.CanExecute = isNewTimeline;
     }
 
     /// <summary>
@@ -214,9 +213,9 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             // Runs even when sign-in failed or was cancelled; any failure ends up in Error.
             await RefreshCalendarList();
         }
-        catch (Exception error2)
+        catch (Exception ex)
         {
-            Error = error2;
+            Error = ex;
         }
         OnPropertyChanged("ConnectionSuccessful");
         ConnectionStatusVisible = true;
@@ -261,24 +260,24 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         // 180 minutes means calendars are re-read every three hours.
         googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(180.0);
         // Throws if CalendarList was never loaded.
-        GoogleCalendarListItem[] array = (from x in CalendarList where x.IsChecked
-                                          select x).ToArray();
+        GoogleCalendarListItem[] checkedCalendars = (from x in CalendarList where x.IsChecked
+                                                     select x).ToArray();
         // A timeline with no checked calendar is refused and the page stays open.
-        if (!array.Any())
+        if (!checkedCalendars.Any())
         {
             Error = new ArgumentException("Add at least one event provider.");
             ConnectionStatusVisible = true;
             return false;
         }
-        googleCalendarTimeline.CalendarsToShow = (from x in array
+        googleCalendarTimeline.CalendarsToShow = (from x in checkedCalendars
                                                   select x.Id).ToArray();
         if (State.EditedTimeline == null)
         {
-            State.AddTimeline((Timeline)googleCalendarTimeline);
+            State.AddTimeline(googleCalendarTimeline);
         }
         else
         {
-            State.UpdateTimeline((Timeline)googleCalendarTimeline);
+            State.UpdateTimeline(googleCalendarTimeline);
         }
         return true;
     }
