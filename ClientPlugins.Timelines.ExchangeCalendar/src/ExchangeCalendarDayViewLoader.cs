@@ -48,8 +48,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
             // With no timelines the loop body never runs and onLoadComplete is never called.
             foreach (var timeline in timelinesWithTimestamps.Keys)
             {
-                Activity[] activities;
-                activities = [];
+                Activity[] activities = [];
 
                 try
                 {

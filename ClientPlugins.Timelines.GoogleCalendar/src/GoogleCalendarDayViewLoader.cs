@@ -57,9 +57,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                                     ((GoogleCalendarTimeline)a).CalendarsToShow, fromLocalTime, toLocalTime);
 
                                 // No folders are returned for these timelines.
-                                var loadParams = new DayViewLoadResult(calendarEvents, new Folder[0], null);
-
-                                return loadParams;
+                                return new DayViewLoadResult(calendarEvents, new Folder[0], null);
                             });
 
                             onLoadComplete(result, null);

@@ -316,9 +316,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         // organizer, and empty when neither exists.
                         var appTooltipDescription = (!(string.IsNullOrEmpty(appOrganizer) && string.IsNullOrEmpty(appBody))) ? (string.IsNullOrEmpty(appOrganizer) ? appBody : ("Created by: " + appOrganizer + (string.IsNullOrEmpty(appBody) ? "" : (Environment.NewLine + appBody)))) : "";
                         activity.TooltipDescription = appTooltipDescription;
-                        var appDetailsDescription = appTooltipDescription;
-                        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(appDetailsDescription);
-                        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(appDetailsDescription);
+                        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(appTooltipDescription);
+                        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(appTooltipDescription);
                         // All-day events span the whole requested period and are marked inactive.
                         // Timed events are clipped to the period, so a meeting from 08:00 to 12:00
                         // imported for 10:00 to 18:00 becomes 10:00 to 12:00.

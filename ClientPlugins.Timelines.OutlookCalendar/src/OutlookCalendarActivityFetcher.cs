@@ -44,8 +44,8 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
             var events = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars,
                 outlookCalendarTimeline.UseCategories, () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
                 () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
-                WindowsDayStartShiftHelper.AsStartDateTime(i, (TimeSpan) dayStartShift),
-                WindowsDayStartShiftHelper.AsEndDateTime(i, (TimeSpan) dayStartShift), (TimeSpan) dayStartShift);
+                WindowsDayStartShiftHelper.AsStartDateTime(i, dayStartShift),
+                WindowsDayStartShiftHelper.AsEndDateTime(i, dayStartShift), dayStartShift);
             // Each day is fetched separately, so ordering by end time descending only sorts within
             // that day, keeping the overall newest-first order.
             foreach (var activity in events.OrderByDescending(a => a.EndTime))

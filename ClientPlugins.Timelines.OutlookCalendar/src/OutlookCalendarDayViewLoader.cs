@@ -49,7 +49,7 @@ public class OutlookCalendarDayViewLoader : IDayViewLoader
                         var events = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars,
                             outlookCalendarTimeline.UseCategories, () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
                             () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime, toLocalTime,
-                            (TimeSpan) _globalAppSettings.GetSnapshot().GetDayStartShift());
+                            _globalAppSettings.GetSnapshot().GetDayStartShift());
 
                         // Calls onLoadComplete once per timeline, each time with a single-entry
                         // dictionary, not once for the whole batch.

@@ -5,7 +5,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 {
     using Finkit.ManicTime.Plugins.Activities;
     using Finkit.ManicTime.Plugins.Timelines;
-    using global::ClientPlugins.Timelines.OutlookCalendar.Wizard;
+    using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
     public class OutlookCalendarTimeline : Timeline
     {
@@ -34,7 +34,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             TimelineType timelineType,
             string typeName,
             string genericTypeName,
-            Func<global::Finkit.ManicTime.Plugins.Timelines.Timeline, string> getDefaultDisplayName) : 
+            Func<Timeline, string> getDefaultDisplayName) : 
             base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
         {
         }
