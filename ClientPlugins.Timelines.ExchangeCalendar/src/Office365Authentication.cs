@@ -44,7 +44,7 @@ public class Office365Authentication
         // serializedTokenCache holds whatever OnTokenCacheSerialized captured during the acquire
         // call. If the cache state did not change, it keeps the value loaded at the start of
         // RefreshTokenSilentlyAsync.
-        globalCredentials.SetGlobalCredentials(authResult, serializedTokenCache, "MsalV3");
+        globalCredentials.SetGlobalCredentials(authResult, serializedTokenCache, SerializedTokenCacheFormat);
     }
 
     public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
@@ -76,7 +76,7 @@ public class Office365Authentication
             // MsalUiRequiredException, which leads to interactive sign-in below.
             AuthenticationResult authResult = await app.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
                                                        .ExecuteAsync();
-            globalCredentials.SetGlobalCredentials(authResult, serializedTokenCache, "MsalV3");
+            globalCredentials.SetGlobalCredentials(authResult, serializedTokenCache, SerializedTokenCacheFormat);
         }
         catch (Exception ex)
         {

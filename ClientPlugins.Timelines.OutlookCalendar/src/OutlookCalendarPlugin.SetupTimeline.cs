@@ -36,20 +36,18 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             
             // The filter spec ids come from the model item so the settings page and the filters
             // refer to the same filter.
-            builder.AddFilterForGroupName(timeline, translator.GetTranslation("ManicTime.Plugin.OutlookCalendar.Name"), OutlookCalendarModelItem.ShowInTimelineItemsFilterSpecId, OutlookCalendarModelItem.ShowInTimelineItemsListFilterSpecId, (a) => a.DisplayName);
+            builder.AddFilterForGroupName(timeline, translator.GetTranslation(Name), OutlookCalendarModelItem.ShowInTimelineItemsFilterSpecId, OutlookCalendarModelItem.ShowInTimelineItemsListFilterSpecId, (a) => a.DisplayName);
            
             // The data visual is added for this tag group category rather than for the timeline
             // itself.
-            var category = builder.AddTimelineCategoryForTagGroupName(timeline, translator.GetTranslation("ManicTime.Plugin.OutlookCalendar.Name"));
+            var category = builder.AddTimelineCategoryForTagGroupName(timeline, translator.GetTranslation(Name));
 
             builder.AddDataVisual(category);
 
             
-            // The source id repeats the literal type name, so it must stay equal to
-            // SourceTypeName.
             builder.AddTimelineSourcePage(new TimelineSource(
-                "ManicTime/OutlookCalendar",
-                translator.GetTranslation("ManicTime.Plugin.OutlookCalendar.Name"),
+                SourceTypeName,
+                translator.GetTranslation(Name),
                 (a) =>
                 {
                     // A new view is built each time the settings page is opened, so no view state
