@@ -35,7 +35,7 @@ public class ExchangeCalendarPlugin
         timelineTypeRegistry.RegisterTimeline(timelineType);
         // New timelines get the type's default display name until one is given.
         timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>(ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
-            () => new ExchangeCalendarTimeline(timelineType, ExchangeCalendarLoaderPluginConstants.SourceTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, _ => _.TimelineType.GetDefaultDisplayName()));
+            () => new ExchangeCalendarTimeline(timelineType, ExchangeCalendarLoaderPluginConstants.SourceTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, t => t.TimelineType.GetDefaultDisplayName()));
 
 
         // Each activity on this timeline belongs to a single group.

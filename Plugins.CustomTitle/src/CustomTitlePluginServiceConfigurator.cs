@@ -20,12 +20,12 @@ namespace Plugins.CustomTitle
             // through the same singleton.
             var jumpListRecentFileRetriever = new JumpListRecentFileRetriever();
 
-            var customTitleReatriever = new CustomTitleRetreiver(pluginContext.AssemblyDir, pluginContext.ContentDir, jumpListRecentFileRetriever);
+            var customTitleRetreiver = new CustomTitleRetreiver(pluginContext.AssemblyDir, pluginContext.ContentDir, jumpListRecentFileRetriever);
 
-            services.AddSingleton(customTitleReatriever);
+            services.AddSingleton(customTitleRetreiver);
             // The same object is registered under its own type and as IDocumentRetreiver, so both
             // resolve to one instance.
-            services.AddSingleton<IDocumentRetreiver>(customTitleReatriever);
+            services.AddSingleton<IDocumentRetreiver>(customTitleRetreiver);
             services.AddSingleton(jumpListRecentFileRetriever);
         }
     }

@@ -34,7 +34,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel: WizardModel<Tim
   private readonly GlobalAppSettings globalAppSettings;
 
 
-  private bool areCredentialsChanges;
+  private bool areCredentialsChanged;
 
   private CancellationTokenSource cts;
 
@@ -153,7 +153,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel: WizardModel<Tim
       UpdateInterval = ((TimeSpan)this.State.EditedTimeline.UpdateInterval).TotalSeconds.ToString();
 
       // Marks credentials as changed so the automatic test does not force a token refresh.
-      this.areCredentialsChanges = true;
+      this.areCredentialsChanged = true;
       ConnectToAccount();
     }
   }
@@ -177,7 +177,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel: WizardModel<Tim
         cts = new CancellationTokenSource();
         // Forced refresh only when credentials were not flagged changed; ConfigureAwait(false)
         // means later property sets may run off the UI thread.
-        await authentication.RefreshTokenSilentlyAsync(this.areCredentialsChanges == false, cts.Token).ConfigureAwait(false);
+        await authentication.RefreshTokenSilentlyAsync(this.areCredentialsChanged == false, cts.Token).ConfigureAwait(false);
         // Fetches only today's items, just to prove the token works; the result is discarded.
         await office365CalenderService.GetCalendarItems(Clock.Now().Date, Clock.Now().Date, null);
         IsAuthSuccess = true;
