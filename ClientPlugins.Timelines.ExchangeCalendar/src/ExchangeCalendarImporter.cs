@@ -26,8 +26,8 @@ public static class ExchangeCalendarImporter
             if (timeline.Properties.TryGetValue("Username", out var username))
             {
                 // Found username & password. This must be using the legacy (basic auth) api.
-                 var calenderItems = ClientPlugins.Timelines.ExchangeCalendar.LegacyApi.ExchangeCalendarService.GetCalendarItems(
-                     (string)username, decryptPassword((string)passwordEncrypted), from.AddDays(-1), to.AddDays(+1));
+                var calenderItems = ExchangeCalendarService.GetCalendarItems(
+                    (string)username, decryptPassword((string)passwordEncrypted), from.AddDays(-1), to.AddDays(+1));
 
                 // The legacy fetch is widened by one day on each side, and each item is then
                 // clipped back to the from..to range.

@@ -39,13 +39,13 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
         var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
         // Walks days from endDate down to startDate so the newest day is produced first; if
         // startDate is greater than endDate nothing is yielded.
-        for (var i = endDate; i >= startDate; i--)
+        for (var date = endDate; date >= startDate; date--)
         {
             var events = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars,
                 outlookCalendarTimeline.UseCategories, () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
                 () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
-                WindowsDayStartShiftHelper.AsStartDateTime(i, dayStartShift),
-                WindowsDayStartShiftHelper.AsEndDateTime(i, dayStartShift), dayStartShift);
+                WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift),
+                WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift), dayStartShift);
             // Each day is fetched separately, so ordering by end time descending only sorts within
             // that day, keeping the overall newest-first order.
             foreach (var activity in events.OrderByDescending(a => a.EndTime))
